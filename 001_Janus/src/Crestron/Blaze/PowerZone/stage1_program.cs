@@ -1,0 +1,831 @@
+namespace Janus.Crestron.Blaze.PowerZone
+{
+    public class BlazeWrapper : System.IDisposable
+    {
+        private string _ipAddress;
+        private ushort _port;
+        private string _instanceId;
+        private Blaze _instance;
+        protected static readonly Janus.Debug.Debug DBG = new Janus.Debug.Debug(typeof(BlazeWrapper).FullName);
+        public static Janus.ThreadSafe.TSDictionary<string, Blaze> _instances = new Janus.ThreadSafe.TSDictionary<string, Blaze>();
+        public static Janus.ThreadSafe.TSDictionary<string, int> _wrapperCount = new Janus.ThreadSafe.TSDictionary<string, int>();
+        public event ConnectionStatusHandler ConnectionStatusChanged;
+        public event IntegerHandler AnalogIn12IsStereoChanged;
+        public event IntegerHandler AnalogIn34IsStereoChanged;
+        public event IntegerHandler ZoneABIsStereoChanged;
+        public event IntegerHandler ZoneCDIsStereoChanged;
+        public event StringHandler PowerStatusChanged;
+        public event StringHandler SignalInStatusChanged;
+        public event StringHandler SignalOutStatusChanged;
+        public event OutputHandler AudioSwitchChanged;
+        public event OutputHandler VolumeNativeChanged;
+        public event OutputHandler VolumeAnalogChanged;
+        public event OutputHandler VolumePercentageChanged;
+        public event IntegerHandler MixCountChanged;
+        public event MixInputHandler MixInputVolumeNativeChanged;
+        public event MixInputHandler MixInputVolumeAnalogChanged;
+        public event MixInputHandler MixInputVolumePercentageChanged;
+        public event OutputHandler DuckingModeChanged;
+        public event OutputHandler MuteChanged;
+        public event InputHandler InputSignalChanged;
+        public event OutputHandler ZoneSignalChanged;
+        public event InputHandler InputClipChanged;
+        public BlazeWrapper() {
+            DBG.i("new BlazeWrapper");
+        }
+        /// <summary>
+        /// Before Initialize this returns a fixed placeholder, and any value set is dropped.
+        /// </summary>
+        public string IntegrationID
+        {
+            get {
+                if (_instance == null) {
+                    return "BlazeWrapper";
+                }
+                return _instance.IntegrationID;
+            }
+            set {
+                if (_instance == null) {
+                    return;
+                }
+                _instance.IntegrationID = value;
+            }
+        }
+        public bool Connected
+        {
+            get {
+                if (_instance == null) {
+                    return false;
+                }
+                return _instance.Connected;
+            }
+        }
+        public void Initialize(global::Crestron.SimplSharp.SimplSharpString ipAddress, ushort port)
+        {
+            _ipAddress = ((object)ipAddress).ToString();
+            _port = port;
+            // The key is "address:port", so wrappers share a connection only when both the address
+            // and the port match.
+            _instanceId = string.Format("{0}:{1}", (object)_ipAddress, (object)_port);
+            DBG.d(string.Format("BlazeWrapper Initialize - {0}", (object)_instanceId));
+            // The count rises only on the first Initialize of this wrapper. Calling Initialize
+            // again on the same wrapper does not count it twice, so one Dispose still balances it.
+            if (_instance == null) {
+                using (_wrapperCount.Acquire()) {
+                    _wrapperCount[_instanceId] = (_wrapperCount.ContainsKey(_instanceId) ? _wrapperCount[_instanceId] : 0) + 1;
+                }
+            }
+            // The lookup, the add and the handler wiring share one lock, so two wrappers starting
+            // together for the same address cannot both create and connect a Blaze.
+            using (_instances.Acquire()) {
+                // True means this wrapper created the instance and must open the connection;
+                // otherwise the connection already exists.
+                bool flag = !_instances.ContainsKey(_instanceId);
+                if (!flag) {
+                    DBG.d(string.Format("BlazeWrapper Instance {0} already exists", (object)_instanceId));
+                    _instance = _instances[_instanceId];
+                } else {
+                    DBG.d(string.Format("BlazeWrapper Creating instance {0}", (object)_instanceId));
+                    _instance = new Blaze();
+                    _instances.Add(_instanceId, _instance);
+                }
+                DBG.d(string.Format("BlazeWrapper Adding event listeners - {0}", (object)_instanceId));
+                // Each wrapper adds its own handlers to the shared instance, so every device event
+                // reaches every wrapper bound to that address, each re-raising it with itself as
+                // sender.
+                _instance.ConnectionStatusChanged += onConnectionStatusChanged;
+                _instance.AnalogIn12IsStereoChanged += onAnalogIn12IsStereoChanged;
+                _instance.AnalogIn34IsStereoChanged += onAnalogIn34IsStereoChanged;
+                _instance.ZoneABIsStereoChanged += onZoneABIsStereoChanged;
+                _instance.ZoneCDIsStereoChanged += onZoneCDIsStereoChanged;
+                _instance.PowerStatusChanged += onPowerStatusChanged;
+                _instance.SignalInStatusChanged += onSignalInStatusChanged;
+                _instance.SignalOutStatusChanged += onSignalOutStatusChanged;
+                _instance.AudioSwitchChanged += onAudioSwitchChanged;
+                _instance.VolumeNativeChanged += onVolumeNativeChanged;
+                _instance.VolumeAnalogChanged += onVolumeAnalogChanged;
+                _instance.VolumePercentageChanged += onVolumePercentageChanged;
+                _instance.MixCountChanged += onMixCountChanged;
+                _instance.MixInputVolumeNativeChanged += onMixInputVolumeNativeChanged;
+                _instance.MixInputVolumeAnalogChanged += onMixInputVolumeAnalogChanged;
+                _instance.MixInputVolumePercentageChanged += onMixInputVolumePercentageChanged;
+                _instance.DuckingModeChanged += onDuckingModeChanged;
+                _instance.MuteChanged += onMuteChanged;
+                _instance.InputSignalChanged += onInputSignalChanged;
+                _instance.ZoneSignalChanged += onZoneSignalChanged;
+                _instance.InputClipChanged += onInputClipChanged;
+                if (flag) {
+                    DBG.d(string.Format("BlazeWrapper Connecting to {0}", (object)_instanceId));
+                    _instance.Initialize(_ipAddress, port);
+                } else {
+                    // A joining wrapper asks for the current state instead of connecting again, so
+                    // it receives the device state that was reported before it subscribed.
+                    _instance.SendGetState();
+                }
+            }
+        }
+        public void ConsoleCommand(global::Crestron.SimplSharp.SimplSharpString cmdString)
+        {
+            if (_instance != null) {
+                _instance.ConsoleCommand(cmdString);
+            } else {
+                // With no instance yet, only commands whose first word contains "debug" are
+                // handled. Each command is separated by ';' and its words are split on single
+                // spaces.
+                var cmdStrings = ((object)cmdString).ToString().Split(';');
+                foreach (var c in cmdStrings) {
+                    var cmd = c.Trim().Split(' ');
+                    if (cmd[0].ToLower().Contains("debug")) {
+                        Janus.Debug.Debug.ConsoleCommand(cmd);
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// This and the control methods below do nothing before Initialize, or after the last
+        /// wrapper for the address has disposed the shared instance.
+        /// </summary>
+        public void SetOutputDucking(int output, int duckingMode)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetOutputDucking(output, duckingMode);
+        }
+        public void SetOutputToInput(int output, int input)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetOutputToInput(output, input);
+        }
+        public void SetVolumeNativeLevel(ushort output, ushort value)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetVolumeNativeLevel(output, value);
+        }
+        public void SetVolumePercentageLevel(ushort output, ushort value)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetVolumePercentageLevel(output, value);
+        }
+        public void SetVolumeAnalogLevel(ushort output, ushort value)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetVolumeAnalogLevel(output, value);
+        }
+        public void VolumeUp(ushort output)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.VolumeUp(output);
+        }
+        public void VolumeDown(ushort output)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.VolumeDown(output);
+        }
+        public void VolumeStop(ushort output)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.VolumeStop(output);
+        }
+        public void MuteOn(ushort output)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.MuteOn(output);
+        }
+        public void MuteOff(ushort output)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.MuteOff(output);
+        }
+        public void MuteToggle(ushort output)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.MuteToggle(output);
+        }
+        public void SetPower(ushort state)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetPower(state);
+        }
+        public void AlignPower()
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.AlignPower();
+        }
+        public void SetMixInputVolumeNativeLevel(ushort mix, ushort input, ushort value)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetMixInputVolumeNativeLevel(mix, input, value);
+        }
+        public void SetMixInputVolumePercentageLevel(ushort mix, ushort input, ushort value)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetMixInputVolumePercentageLevel(mix, input, value);
+        }
+        public void SetMixInputVolumeAnalogLevel(ushort mix, ushort input, ushort value)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.SetMixInputVolumeAnalogLevel(mix, input, value);
+        }
+        public void IdentifyUnit(ushort state)
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.IdentifyUnit(state);
+        }
+        public void Connect()
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.Connect();
+        }
+        public void Disconnect()
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.Disconnect();
+        }
+        public void Reconnect()
+        {
+            if (_instance == null) {
+                return;
+            }
+            _instance.Reconnect();
+        }
+        /// <summary>
+        /// Reads return 0 or false when no instance is bound, which looks the same as a real zero
+        /// level.
+        /// </summary>
+        public ushort GetMixInputVolumeNative(ushort mixId, ushort inputId)
+        {
+            if (_instance == null) {
+                return 0;
+            }
+            return _instance.GetMixInputVolumeNative(mixId, inputId);
+        }
+        public ushort GetVolumeNative(ushort outputId)
+        {
+            if (_instance == null) {
+                return 0;
+            }
+            return _instance.GetVolumeNative(outputId);
+        }
+        public bool GetInputVisible(ushort inputId)
+        {
+            if (_instance == null) {
+                return false;
+            }
+            return _instance.GetInputVisible(inputId);
+        }
+        public ushort MixCount
+        {
+            get {
+                if (_instance == null) {
+                    return 0;
+                }
+                return _instance.MixCount;
+            }
+        }
+        private void onConnectionStatusChanged(object sender, ConnectionStatusEventArgs args)
+        {
+            // The field is checked before the call so that an event with no subscribers is ignored
+            // without throwing.
+            if (this.ConnectionStatusChanged != null) {
+                this.ConnectionStatusChanged(this, args);
+            }
+        }
+        private void onAnalogIn12IsStereoChanged(object sender, IntegerEventArgs args)
+        {
+            if (this.AnalogIn12IsStereoChanged != null) {
+                this.AnalogIn12IsStereoChanged(this, args);
+            }
+        }
+        private void onAnalogIn34IsStereoChanged(object sender, IntegerEventArgs args)
+        {
+            if (this.AnalogIn34IsStereoChanged != null) {
+                this.AnalogIn34IsStereoChanged(this, args);
+            }
+        }
+        private void onZoneABIsStereoChanged(object sender, IntegerEventArgs args)
+        {
+            if (this.ZoneABIsStereoChanged != null) {
+                this.ZoneABIsStereoChanged(this, args);
+            }
+        }
+        private void onZoneCDIsStereoChanged(object sender, IntegerEventArgs args)
+        {
+            if (this.ZoneCDIsStereoChanged != null) {
+                this.ZoneCDIsStereoChanged(this, args);
+            }
+        }
+        private void onPowerStatusChanged(object sender, StringEventArgs args)
+        {
+            if (this.PowerStatusChanged != null) {
+                this.PowerStatusChanged(this, args);
+            }
+        }
+        private void onSignalInStatusChanged(object sender, StringEventArgs args)
+        {
+            if (this.SignalInStatusChanged != null) {
+                this.SignalInStatusChanged(this, args);
+            }
+        }
+        private void onSignalOutStatusChanged(object sender, StringEventArgs args)
+        {
+            if (this.SignalOutStatusChanged != null) {
+                this.SignalOutStatusChanged(this, args);
+            }
+        }
+        private void onAudioSwitchChanged(object sender, OutputEventArgs args)
+        {
+            if (this.AudioSwitchChanged != null) {
+                this.AudioSwitchChanged(this, args);
+            }
+        }
+        private void onVolumeNativeChanged(object sender, OutputEventArgs args)
+        {
+            if (this.VolumeNativeChanged != null) {
+                this.VolumeNativeChanged(this, args);
+            }
+        }
+        private void onVolumeAnalogChanged(object sender, OutputEventArgs args)
+        {
+            if (this.VolumeAnalogChanged != null) {
+                this.VolumeAnalogChanged(this, args);
+            }
+        }
+        private void onVolumePercentageChanged(object sender, OutputEventArgs args)
+        {
+            if (this.VolumePercentageChanged != null) {
+                this.VolumePercentageChanged(this, args);
+            }
+        }
+        private void onMixCountChanged(object sender, IntegerEventArgs args)
+        {
+            if (this.MixCountChanged != null) {
+                this.MixCountChanged(this, args);
+            }
+        }
+        private void onMixInputVolumeNativeChanged(object sender, MixInputEventArgs args)
+        {
+            if (this.MixInputVolumeNativeChanged != null) {
+                this.MixInputVolumeNativeChanged(this, args);
+            }
+        }
+        private void onMixInputVolumeAnalogChanged(object sender, MixInputEventArgs args)
+        {
+            if (this.MixInputVolumeAnalogChanged != null) {
+                this.MixInputVolumeAnalogChanged(this, args);
+            }
+        }
+        private void onMixInputVolumePercentageChanged(object sender, MixInputEventArgs args)
+        {
+            if (this.MixInputVolumePercentageChanged != null) {
+                this.MixInputVolumePercentageChanged(this, args);
+            }
+        }
+        private void onDuckingModeChanged(object sender, OutputEventArgs args)
+        {
+            if (this.DuckingModeChanged != null) {
+                this.DuckingModeChanged(this, args);
+            }
+        }
+        private void onMuteChanged(object sender, OutputEventArgs args)
+        {
+            if (this.MuteChanged != null) {
+                this.MuteChanged(this, args);
+            }
+        }
+        private void onInputSignalChanged(object sender, InputEventArgs args)
+        {
+            if (this.InputSignalChanged != null) {
+                this.InputSignalChanged(this, args);
+            }
+        }
+        private void onZoneSignalChanged(object sender, OutputEventArgs args)
+        {
+            if (this.ZoneSignalChanged != null) {
+                this.ZoneSignalChanged(this, args);
+            }
+        }
+        private void onInputClipChanged(object sender, InputEventArgs args)
+        {
+            if (this.InputClipChanged != null) {
+                this.InputClipChanged(this, args);
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!disposing) {
+                return;
+            }
+            DBG.d(string.Format("BlazeWrapper Dispose - {0}", (object)_instanceId));
+            // Decided before any counter change: this wrapper owns teardown only when its address
+            // has no count or a count of 1. With two wrappers on one address, the first to dispose
+            // sees 2 and keeps the shared Blaze; the second sees 1 and disposes it.
+            bool flag = (_instanceId != null) && (!_wrapperCount.ContainsKey(_instanceId) || !(_wrapperCount[_instanceId] > 1));
+            if (_instance != null) {
+                _instance.ConnectionStatusChanged -= onConnectionStatusChanged;
+                _instance.AnalogIn12IsStereoChanged -= onAnalogIn12IsStereoChanged;
+                _instance.AnalogIn34IsStereoChanged -= onAnalogIn34IsStereoChanged;
+                _instance.ZoneABIsStereoChanged -= onZoneABIsStereoChanged;
+                _instance.ZoneCDIsStereoChanged -= onZoneCDIsStereoChanged;
+                _instance.PowerStatusChanged -= onPowerStatusChanged;
+                _instance.SignalInStatusChanged -= onSignalInStatusChanged;
+                _instance.SignalOutStatusChanged -= onSignalOutStatusChanged;
+                _instance.AudioSwitchChanged -= onAudioSwitchChanged;
+                _instance.VolumeNativeChanged -= onVolumeNativeChanged;
+                _instance.VolumeAnalogChanged -= onVolumeAnalogChanged;
+                _instance.VolumePercentageChanged -= onVolumePercentageChanged;
+                _instance.MixCountChanged -= onMixCountChanged;
+                _instance.MixInputVolumeNativeChanged -= onMixInputVolumeNativeChanged;
+                _instance.MixInputVolumeAnalogChanged -= onMixInputVolumeAnalogChanged;
+                _instance.MixInputVolumePercentageChanged -= onMixInputVolumePercentageChanged;
+                _instance.DuckingModeChanged -= onDuckingModeChanged;
+                _instance.MuteChanged -= onMuteChanged;
+                _instance.InputSignalChanged -= onInputSignalChanged;
+                _instance.ZoneSignalChanged -= onZoneSignalChanged;
+                _instance.InputClipChanged -= onInputClipChanged;
+                // Only the last wrapper for an address disposes the shared Blaze and forgets it;
+                // earlier wrappers just detach their handlers so the remaining wrappers keep
+                // receiving events.
+                if (flag) {
+                    _instance.Dispose();
+                    _instance = null;
+                }
+            }
+            using (_instances.Acquire()) {
+                // The registry entry must go when the instance is disposed, or the next Initialize
+                // for this address would reuse a disposed Blaze.
+                if (flag) {
+                    _instances.Remove(_instanceId);
+                }
+            }
+            using (_wrapperCount.Acquire()) {
+                if (_instanceId != null) {
+                    // The count drops even when the shared instance was just removed, so a fully
+                    // released address is left at 0 rather than deleted. A later Initialize counts
+                    // up from 0 again.
+                    _wrapperCount[_instanceId] = (_wrapperCount.ContainsKey(_instanceId) ? _wrapperCount[_instanceId] : 0) - 1;
+                }
+            }
+        }
+    }
+}
+namespace Janus.Utils
+{
+    class JStrings
+    {
+        public static string Capitalise(string value)
+        {
+            // Uppercases the first word character of the string and any word character right after
+            // whitespace. The rest of each word is left as is, so "hELLO world" becomes "HELLO
+            // World".
+            return value != null ? System.Text.RegularExpressions.Regex.Replace(value, @"(^\w)|(\s\w)", m => m.Value.ToUpper()) : null;
+        }
+
+        public static string FormatSecondsAsHMMSS(long seconds)
+        {
+            var t = System.TimeSpan.FromSeconds(seconds);
+            // Under an hour the result is M:SS, for example 75 gives "1:15". From an hour up, 3725
+            // gives "1:02:05". Hours come from TimeSpan.Hours, so whole days are dropped: 90000
+            // seconds gives "1:00:00".
+            var s = (seconds < (60 * 60)) ?
+                string.Format("{0:D}:{1:D2}", t.Minutes, t.Seconds) :
+                string.Format("{0:D}:{1:D2}:{2:D2}", t.Hours, t.Minutes, t.Seconds);
+            return s;
+        }
+
+        public static string EscapeForHTML(string text)
+        {
+            // The ampersand must be replaced first; otherwise the '&' in "&lt;" and "&gt;" would
+            // be escaped a second time. Quotes are not escaped.
+            return text
+                .Replace("&", "&amp;")
+                .Replace("<", "&lt;")
+                .Replace(">", "&gt;");
+        }
+    }
+}
+namespace Janus.Utils
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public class StringHelpers
+    {
+        public static List<int> RangeToList(string text)
+        {
+            List<int> result = new List<int>();
+            
+            if (!string.IsNullOrEmpty(text))
+            {
+                // Only a list containing a comma takes the range path. "3-7" alone matches neither
+                // branch and returns an empty list, while "3-7," yields 3 to 7.
+                if (text.Contains(","))
+                {
+                    string[] stringRange = text.Split(',');
+                    if (stringRange != null)
+                    {
+                        foreach (string s in stringRange)
+                        {
+                            if (!string.IsNullOrEmpty(s))
+                            {
+                                if (s.Contains("-"))
+                                {
+                                    var parts = s.Split('-');
+                                    // A dash part must split into exactly two non-empty numbers.
+                                    // Negative values such as "-2-4" fail this check and are
+                                    // skipped.
+                                    if (parts.Length == 2 && !String.IsNullOrEmpty(parts[0]) && !String.IsNullOrEmpty(parts[1]))
+                                    {
+                                        // Non-numeric text makes Int32.Parse throw; the exception
+                                        // is not caught here.
+                                        var start = Int32.Parse(parts[0]);
+                                        var end = Int32.Parse(parts[1]);
+                                        // A reversed range such as "7-3" adds nothing. "2-4" adds
+                                        // end - start + 1 = 3 values: 2, 3, 4.
+                                        if (start <= end)
+                                        {
+                                            int range = end - start + 1;
+                                            IEnumerable<int> intRange = Enumerable.Range(start, range);
+                                            result.AddRange(intRange);
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    result.Add(Int32.Parse(s));
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (!text.Contains("-"))
+                {
+                    result.Add(Int32.Parse(text));
+                }
+            }
+            // Duplicates are removed only when there are more than two entries, so "5,5" still
+            // returns 5 twice. Distinct keeps the order of first occurrence.
+            if (result.Count > 2)
+            {
+                result = result.Distinct().ToList();  // removed duplicates
+            }
+            return result;
+        }
+    }
+}
+namespace Janus.Discovery
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Text;
+    using Janus.Comms;
+    using Janus.Debug;
+    using Janus.Timer;
+    using Janus.Xml;
+
+    public class UpnpDiscoverer : Discoverer<UpnpDevice>
+    {
+        private bool _discoveryOn;
+        private string _serviceType;
+        private AsyncTimer _PollingTimer;
+
+        private Janus.Comms.UDP udp = new Comms.UDP();
+        private Janus.Comms.HTTPClient httpFetch = new Comms.HTTPClient();
+        protected static readonly Janus.Debug.Debug DBG = new Janus.Debug.Debug(typeof(Discoverer<UpnpDevice>).FullName);
+
+        public UpnpDiscoverer() { }
+        public override void StartDiscovery()
+        {
+            // An empty service type gives an empty ST header in the request.
+            StartDiscovery("");
+        }
+
+        public virtual void StartDiscovery(string serviceType)
+        {
+            DBG.i("Starting discovery");
+            
+            _serviceType = serviceType;
+
+            udp.DataRX += DataReceive;
+            udp.SocketStatusChange += OnConnectionChange;
+            udp.ConnectTo("239.255.255.250", 1900);
+        }
+
+        private void OnConnectionChange(Janus.Comms.Socket socket, Comms.Socket.J_SocketStatus status)
+        {
+            if (Comms.Socket.J_SocketStatus.CONNECTED == status)
+            {
+                _discoveryOn = true;
+                // Each M-SEARCH restarts the 10-second timer, and the timer sends the next
+                // M-SEARCH. The cycle keeps searching until the socket disconnects.
+                MSearch();
+            } 
+            else if (Comms.Socket.J_SocketStatus.DISCONNECTED == status)
+            {
+                _discoveryOn = false;
+                // The timer is stopped and dropped on disconnect, so no further M-SEARCH is sent
+                // over a closed socket.
+                if (_PollingTimer != null)
+                {
+                    _PollingTimer.Stop();
+                    _PollingTimer = null;
+                }
+            }
+
+        }
+
+        public bool DiscoveryOn { get { return _discoveryOn; } }
+
+        public override void StopDiscovery()
+        {
+            DBG.i("Stopping discovery");
+            udp.Disconnect();
+        }
+
+        private void MSearch()
+        {
+            DBG.d("Sending M-SEARCH");
+            var mSearch = "M-SEARCH * HTTP/1.1\r\n" +
+                             "HOST: 239.255.255.250:1900\r\n" +
+                             "ST: " + _serviceType + "\r\n" +
+                             "MAN:\"ssdp:discover\"\r\n" +
+                             "MX:3\r\n" +
+                             "\r\n";
+            var sdata = ASCIIEncoding.ASCII.GetBytes(mSearch);
+
+            udp.SendData(sdata);
+
+            if (_PollingTimer != null)
+            {
+                // cancel the current timer
+                _PollingTimer.Stop();
+            }
+
+            // start a new timer
+            StartNewPollTimer();
+        }
+
+        private void StartNewPollTimer()
+        {
+            // A new timer object is created on every cycle; the old one was stopped by the caller
+            // before this runs.
+            _PollingTimer = new AsyncTimer("DiscoveryPollingTimer");
+            _PollingTimer.Callback = TimerCalledBack;
+            _PollingTimer.Start(10000);  // 10 seconds
+        }
+
+        private void TimerCalledBack(AsyncTimer from)
+        {
+            MSearch();
+        }
+
+        private void DataReceive(Janus.Comms.Socket socket, byte[] theData)
+        {
+            string inData = Encoding.ASCII.GetString(theData, 0, theData.Length);
+
+            if (inData.Contains("HTTP/1.1 200 OK")) 
+            {
+                // The header name is found case-insensitively. Its index also applies to the
+                // original text, because ToLower keeps ASCII text the same length; 9 is the length
+                // of "location:".
+                var idx = inData.ToLower().IndexOf("location:");
+
+                DBG.d("DataReceive: " + inData);
+
+                if (-1 != idx)
+                {
+                    var loc = inData.Substring(idx + 9).TrimStart();
+
+                    DBG.d("location: " + loc);
+                    
+                    idx = loc.IndexOf("\r\n");
+                    if (-1 != idx)
+                    {
+                        loc = loc.Substring(0, idx).Trim();
+                    }
+                    
+                    if (loc.Length > 7)
+                    {
+                        var ips = loc.Substring(7);  // strip off the "http://"
+
+                        if (-1!=ips.IndexOf(":"))
+                        {
+                            ips = ips.Substring(0, ips.IndexOf(":"));  // strip off the port
+
+                            string responseData = null;
+                            try
+                            {
+                                // This fetch blocks the receive handler until it finishes. A
+                                // failed fetch is logged and leaves the response null, so that
+                                // device is skipped.
+                                responseData = httpFetch.GetRequest(loc, (Dictionary<string, string>)null);  // GET the UPNP device's description XML
+                            }
+                            catch (Exception e)
+                            {
+                                Janus.Debug.Debug.LogException(e);
+                                DBG.w("Unable to GET uPnP device at location: " + loc);
+                            }
+
+                            if (responseData != null)
+                            {
+                                DBG.d("Returning: " + ips);
+
+                                UpnpDevice device = null;
+                                try
+                                {
+                                    // If any listed element is missing, the parse throws and the
+                                    // device is dropped rather than raised with partial data.
+                                    Element xmlDocument = Element.Parse(responseData);
+
+                                    Element deviceEle = xmlDocument.GetElement("device");
+                                    device = new UpnpDevice();
+                                    device.DeviceType = deviceEle.GetElement("deviceType").GetValueAsString();
+                                    device.FriendlyName = deviceEle.GetElement("friendlyName").GetValueAsString();
+                                    device.Manufacturer = deviceEle.GetElement("manufacturer").GetValueAsString();
+                                    device.ManufacturerUrl = deviceEle.GetElement("manufacturerURL").GetValueAsString();
+                                    device.ModelDescription = deviceEle.GetElement("modelDescription").GetValueAsString();
+                                    device.ModelName = deviceEle.GetElement("modelName").GetValueAsString();
+                                    device.ModelNumber = deviceEle.GetElement("modelNumber").GetValueAsString();
+                                    device.SerialNumber = deviceEle.GetElement("serialNumber").GetValueAsString();
+                                    device.Udn = deviceEle.GetElement("UDN").GetValueAsString();
+                                    device.Ip = ips;
+
+                                    DBG.i("Found " + device.Manufacturer + " " + device.ModelName);
+                                }
+                                catch (Exception e)
+                                {
+                                    Janus.Debug.Debug.LogException(e);
+                                }
+
+                                if (device != null)
+                                {
+                                    RaiseDiscovery(device);
+                                }
+                            }
+                        }   
+                    }
+                }
+            }
+        }
+    }
+}
+namespace Janus.ProjectInfo
+{
+    public class ProjectInfo
+    {
+        private string _version = "1.1.1";
+        public string version 
+        { 
+            get 
+            { 
+                // An empty version string is reported as "0.0".
+                if(_version.Length > 0) return _version; 
+                else return "0.0"; 
+            } 
+        }
+        
+        public static readonly ProjectInfo ProgInfo = new ProjectInfo();
+    }
+}
