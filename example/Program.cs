@@ -1,10 +1,12 @@
 // Does the control program's part: creates a BlazeWrapper for the amplifier at the given address
 // and port, prints every event it raises, and passes each line typed on standard input to
-// ConsoleCommand ("debug level 3", or a raw line such as "SET OUT-1.MUTE 1").
+// ConsoleCommand ("debug level 3", or a raw line such as "SET OUT-1.MUTE 1"). It also starts the
+// gateway driver on the same address, which pairs one mixer sub-device per mixer the amplifier has.
 // Run: dotnet run --project example -- 127.0.0.1 PORT
 using System;
 using System.Linq;
 using Janus.Crestron.Blaze.PowerZone;
+using PlatformSolution;
 
 public static class Program
 {
@@ -35,10 +37,13 @@ public static class Program
         wrapper.ZoneSignalChanged += (s, a) => print("ZoneSignalChanged", a);
         wrapper.InputClipChanged += (s, a) => print("InputClipChanged", a);
         wrapper.Initialize(address, port);
+        var platform = new AmplifierPlatform();
+        platform.Initialize(Crestron.SimplSharp.IPAddress.Parse(address), port);
         string line;
         while ((line = Console.ReadLine()) != null) {
             wrapper.ConsoleCommand(line);
         }
+        platform.Protocol.Dispose();
         wrapper.Dispose();
     }
 

@@ -28,6 +28,29 @@ namespace Crestron.SimplSharp
     }
 
     /// <summary>
+    /// An IP address as the control system hands it to a driver.
+    /// </summary>
+    public class IPAddress
+    {
+        private readonly System.Net.IPAddress _address;
+
+        private IPAddress(System.Net.IPAddress address)
+        {
+            _address = address;
+        }
+
+        public static IPAddress Parse(string text)
+        {
+            return new IPAddress(System.Net.IPAddress.Parse(text));
+        }
+
+        public override string ToString()
+        {
+            return _address.ToString();
+        }
+    }
+
+    /// <summary>
     /// The control system's console; here it is standard output.
     /// </summary>
     public static class CrestronConsole

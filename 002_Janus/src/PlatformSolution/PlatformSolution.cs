@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Crestron.SimplSharp;
-using Crestron.SimplSharpPro;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.Gateway;
 using Crestron.RAD.Common.BasicDriver;
@@ -183,7 +182,7 @@ namespace PlatformSolution
 
     private void _tryAddPairedExtensionDevices()
     {
-      _tryAddPairedExtensionDevices((int)_coreDriver.MixerCount);
+      _tryAddPairedExtensionDevices((int)_coreDriver.MixCount);
     }
 
     private void _addPairedExtensionDevice(IMixInputsExtension pairedDevice)
