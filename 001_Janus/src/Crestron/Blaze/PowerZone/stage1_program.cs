@@ -531,11 +531,11 @@ namespace Janus.Utils
         {
             var t = System.TimeSpan.FromSeconds(seconds);
             // Under an hour the result is M:SS, for example 75 gives "1:15". From an hour up, 3725
-            // gives "1:02:05". Hours come from TimeSpan.Hours, so whole days are dropped: 90000
-            // seconds gives "1:00:00".
+            // gives "1:02:05". Hours come from TimeSpan.TotalHours, so whole days count: 90000
+            // seconds gives "25:00:00".
             var s = (seconds < (60 * 60)) ?
                 string.Format("{0:D}:{1:D2}", t.Minutes, t.Seconds) :
-                string.Format("{0:D}:{1:D2}:{2:D2}", t.Hours, t.Minutes, t.Seconds);
+                string.Format("{0:D}:{1:D2}:{2:D2}", (int)t.TotalHours, t.Minutes, t.Seconds);
             return s;
         }
 
@@ -564,9 +564,9 @@ namespace Janus.Utils
             
             if (!string.IsNullOrEmpty(text))
             {
-                // Only a list containing a comma takes the range path. "3-7" alone matches neither
-                // branch and returns an empty list, while "3-7," yields 3 to 7.
-                if (text.Contains(","))
+                // A list or a range takes the range path, so "3-7" alone yields 3 to 7; a single
+                // number takes the other branch.
+                if (text.Contains(",") || text.Contains("-"))
                 {
                     string[] stringRange = text.Split(',');
                     if (stringRange != null)
@@ -610,9 +610,9 @@ namespace Janus.Utils
                     result.Add(Int32.Parse(text));
                 }
             }
-            // Duplicates are removed only when there are more than two entries, so "5,5" still
-            // returns 5 twice. Distinct keeps the order of first occurrence.
-            if (result.Count > 2)
+            // Duplicates are removed, so "5,5" returns 5 once. Distinct keeps the order of first
+            // occurrence.
+            if (result.Count > 1)
             {
                 result = result.Distinct().ToList();  // removed duplicates
             }
