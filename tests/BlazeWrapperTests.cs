@@ -165,6 +165,17 @@ public class BlazeWrapperTests : IDisposable
     }
 
     [Fact]
+    public void ASecondInitializeOnTheSameAddressRaisesEachEventOnce()
+    {
+        _seen.After(() => _wrapper.Initialize("127.0.0.1", (ushort)_amp.Port), "mix native 8 8 40");
+        int mutes = 0;
+        _wrapper.MuteChanged += (s, a) => Interlocked.Increment(ref mutes);
+        _seen.After(() => _wrapper.MuteOn(2), "mute 2 1");
+        _seen.After(() => _wrapper.MuteOff(2), "mute 2 0");
+        Assert.Equal(2, mutes);
+    }
+
+    [Fact]
     public void TwoWrappersOnOneAddressShareOneConnectionUntilTheLastDispose()
     {
         var second = new BlazeWrapper();

@@ -14,9 +14,13 @@ public class PlatformTests : IDisposable
     private class RecordingPlatform : AmplifierPlatform
     {
         public readonly List<Extension> Extensions = new List<Extension>();
+        public string Refused;
 
         protected override IMixInputsExtension createExtension(string id, string name)
         {
+            if (name == Refused) {
+                return null;
+            }
             var extension = (Extension)base.createExtension(id, name);
             Extensions.Add(extension);
             return extension;
@@ -57,6 +61,17 @@ public class PlatformTests : IDisposable
         Assert.Equal(8, _platform.Extensions.Count);
         Assert.True(_platform.Extensions[0].IsConnected && _platform.Extensions[1].IsConnected);
         Assert.False(_platform.Extensions[2].Added);
+    }
+
+    [Fact]
+    public void AMixerTheFactoryRefusesIsSkippedAndTheOthersArePaired()
+    {
+        var platform = new RecordingPlatform { Refused = "Mixer 1" };
+        platform.Initialize(IPAddress.Parse("127.0.0.1"), _amp.Port);
+        Wait.Until(() => platform.Protocol.Devices.Length == 1);
+        Assert.Equal("Mixer 2", platform.Protocol.Devices[0].Name);
+        Assert.Equal(7, platform.Extensions.Count);
+        platform.Protocol.Dispose();
     }
 
     [Fact]

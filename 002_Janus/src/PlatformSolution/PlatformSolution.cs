@@ -139,12 +139,15 @@ namespace PlatformSolution
       DBG.d(String.Format("_createExtensionDevice extensionId {0}", extensionId));
       if (createExtension == null)
         DBG.d(String.Format("createExtension null extensionId {0}", extensionId));
-      // The returned extension is dereferenced below, so a null here throws.
+      // A null from the factory is passed back, so the caller skips this mixer.
       IMixInputsExtension newMixInputsExtension = createExtension(extensionId, extensionName);
       if (newMixInputsExtension != null)
         DBG.d(String.Format("_createExtensionDevice newInterfaceExtension Created", mixId));
       else
+      {
         DBG.e(String.Format("_createExtensionDevice ERROR for newInterfaceExtension", mixId));
+        return null;
+      }
       newMixInputsExtension.MixId = mixId;
       newMixInputsExtension.CoreDriver = _coreDriver;
       DBG.d(String.Format("_createExtensionDevice for mixer {0} Extension Created 2", mixId));
@@ -250,6 +253,11 @@ namespace PlatformSolution
     public override void Dispose()
     {
       DBG.d("GatewayProtocol Dispose");
+      if (_connectedTimer != null)
+      {
+        _connectedTimer.Stop();
+        _connectedTimer = null;
+      }
       foreach (Extension ext in _pairedExtensions.Values)
       {
         ((ABasicDriver)ext).Dispose();

@@ -73,6 +73,7 @@ namespace Janus.Crestron.Blaze.PowerZone
             // and the port match.
             _instanceId = string.Format("{0}:{1}", (object)_ipAddress, (object)_port);
             DBG.d(string.Format("BlazeWrapper Initialize - {0}", (object)_instanceId));
+            Blaze subscribed = _instance;
             // The count rises only on the first Initialize of this wrapper. Calling Initialize
             // again on the same wrapper does not count it twice, so one Dispose still balances it.
             if (_instance == null) {
@@ -94,31 +95,35 @@ namespace Janus.Crestron.Blaze.PowerZone
                     _instance = new Blaze();
                     _instances.Add(_instanceId, _instance);
                 }
-                DBG.d(string.Format("BlazeWrapper Adding event listeners - {0}", (object)_instanceId));
-                // Each wrapper adds its own handlers to the shared instance, so every device event
-                // reaches every wrapper bound to that address, each re-raising it with itself as
-                // sender.
-                _instance.ConnectionStatusChanged += onConnectionStatusChanged;
-                _instance.AnalogIn12IsStereoChanged += onAnalogIn12IsStereoChanged;
-                _instance.AnalogIn34IsStereoChanged += onAnalogIn34IsStereoChanged;
-                _instance.ZoneABIsStereoChanged += onZoneABIsStereoChanged;
-                _instance.ZoneCDIsStereoChanged += onZoneCDIsStereoChanged;
-                _instance.PowerStatusChanged += onPowerStatusChanged;
-                _instance.SignalInStatusChanged += onSignalInStatusChanged;
-                _instance.SignalOutStatusChanged += onSignalOutStatusChanged;
-                _instance.AudioSwitchChanged += onAudioSwitchChanged;
-                _instance.VolumeNativeChanged += onVolumeNativeChanged;
-                _instance.VolumeAnalogChanged += onVolumeAnalogChanged;
-                _instance.VolumePercentageChanged += onVolumePercentageChanged;
-                _instance.MixCountChanged += onMixCountChanged;
-                _instance.MixInputVolumeNativeChanged += onMixInputVolumeNativeChanged;
-                _instance.MixInputVolumeAnalogChanged += onMixInputVolumeAnalogChanged;
-                _instance.MixInputVolumePercentageChanged += onMixInputVolumePercentageChanged;
-                _instance.DuckingModeChanged += onDuckingModeChanged;
-                _instance.MuteChanged += onMuteChanged;
-                _instance.InputSignalChanged += onInputSignalChanged;
-                _instance.ZoneSignalChanged += onZoneSignalChanged;
-                _instance.InputClipChanged += onInputClipChanged;
+                // A second Initialize on the same address finds this wrapper already subscribed,
+                // so its handlers are not added again.
+                if (_instance != subscribed) {
+                    DBG.d(string.Format("BlazeWrapper Adding event listeners - {0}", (object)_instanceId));
+                    // Each wrapper adds its own handlers to the shared instance, so every device event
+                    // reaches every wrapper bound to that address, each re-raising it with itself as
+                    // sender.
+                    _instance.ConnectionStatusChanged += onConnectionStatusChanged;
+                    _instance.AnalogIn12IsStereoChanged += onAnalogIn12IsStereoChanged;
+                    _instance.AnalogIn34IsStereoChanged += onAnalogIn34IsStereoChanged;
+                    _instance.ZoneABIsStereoChanged += onZoneABIsStereoChanged;
+                    _instance.ZoneCDIsStereoChanged += onZoneCDIsStereoChanged;
+                    _instance.PowerStatusChanged += onPowerStatusChanged;
+                    _instance.SignalInStatusChanged += onSignalInStatusChanged;
+                    _instance.SignalOutStatusChanged += onSignalOutStatusChanged;
+                    _instance.AudioSwitchChanged += onAudioSwitchChanged;
+                    _instance.VolumeNativeChanged += onVolumeNativeChanged;
+                    _instance.VolumeAnalogChanged += onVolumeAnalogChanged;
+                    _instance.VolumePercentageChanged += onVolumePercentageChanged;
+                    _instance.MixCountChanged += onMixCountChanged;
+                    _instance.MixInputVolumeNativeChanged += onMixInputVolumeNativeChanged;
+                    _instance.MixInputVolumeAnalogChanged += onMixInputVolumeAnalogChanged;
+                    _instance.MixInputVolumePercentageChanged += onMixInputVolumePercentageChanged;
+                    _instance.DuckingModeChanged += onDuckingModeChanged;
+                    _instance.MuteChanged += onMuteChanged;
+                    _instance.InputSignalChanged += onInputSignalChanged;
+                    _instance.ZoneSignalChanged += onZoneSignalChanged;
+                    _instance.InputClipChanged += onInputClipChanged;
+                }
                 if (flag) {
                     DBG.d(string.Format("BlazeWrapper Connecting to {0}", (object)_instanceId));
                     _instance.Initialize(_ipAddress, port);
@@ -463,53 +468,57 @@ namespace Janus.Crestron.Blaze.PowerZone
                 return;
             }
             DBG.d(string.Format("BlazeWrapper Dispose - {0}", (object)_instanceId));
-            // Decided before any counter change: this wrapper owns teardown only when its address
-            // has no count or a count of 1. With two wrappers on one address, the first to dispose
-            // sees 2 and keeps the shared Blaze; the second sees 1 and disposes it.
-            bool flag = (_instanceId != null) && (!_wrapperCount.ContainsKey(_instanceId) || !(_wrapperCount[_instanceId] > 1));
-            if (_instance != null) {
-                _instance.ConnectionStatusChanged -= onConnectionStatusChanged;
-                _instance.AnalogIn12IsStereoChanged -= onAnalogIn12IsStereoChanged;
-                _instance.AnalogIn34IsStereoChanged -= onAnalogIn34IsStereoChanged;
-                _instance.ZoneABIsStereoChanged -= onZoneABIsStereoChanged;
-                _instance.ZoneCDIsStereoChanged -= onZoneCDIsStereoChanged;
-                _instance.PowerStatusChanged -= onPowerStatusChanged;
-                _instance.SignalInStatusChanged -= onSignalInStatusChanged;
-                _instance.SignalOutStatusChanged -= onSignalOutStatusChanged;
-                _instance.AudioSwitchChanged -= onAudioSwitchChanged;
-                _instance.VolumeNativeChanged -= onVolumeNativeChanged;
-                _instance.VolumeAnalogChanged -= onVolumeAnalogChanged;
-                _instance.VolumePercentageChanged -= onVolumePercentageChanged;
-                _instance.MixCountChanged -= onMixCountChanged;
-                _instance.MixInputVolumeNativeChanged -= onMixInputVolumeNativeChanged;
-                _instance.MixInputVolumeAnalogChanged -= onMixInputVolumeAnalogChanged;
-                _instance.MixInputVolumePercentageChanged -= onMixInputVolumePercentageChanged;
-                _instance.DuckingModeChanged -= onDuckingModeChanged;
-                _instance.MuteChanged -= onMuteChanged;
-                _instance.InputSignalChanged -= onInputSignalChanged;
-                _instance.ZoneSignalChanged -= onZoneSignalChanged;
-                _instance.InputClipChanged -= onInputClipChanged;
-                // Only the last wrapper for an address disposes the shared Blaze and forgets it;
-                // earlier wrappers just detach their handlers so the remaining wrappers keep
-                // receiving events.
-                if (flag) {
-                    _instance.Dispose();
-                    _instance = null;
-                }
-            }
+            // The decision, the teardown and the count change hold the registry lock, so a wrapper
+            // disposing or initializing on the same address at the same time cannot cross them.
             using (_instances.Acquire()) {
-                // The registry entry must go when the instance is disposed, or the next Initialize
-                // for this address would reuse a disposed Blaze.
-                if (flag) {
-                    _instances.Remove(_instanceId);
+                // Decided before any counter change: this wrapper owns teardown only when its address
+                // has no count or a count of 1. With two wrappers on one address, the first to dispose
+                // sees 2 and keeps the shared Blaze; the second sees 1 and disposes it.
+                bool flag = (_instanceId != null) && (!_wrapperCount.ContainsKey(_instanceId) || !(_wrapperCount[_instanceId] > 1));
+                if (_instance != null) {
+                    _instance.ConnectionStatusChanged -= onConnectionStatusChanged;
+                    _instance.AnalogIn12IsStereoChanged -= onAnalogIn12IsStereoChanged;
+                    _instance.AnalogIn34IsStereoChanged -= onAnalogIn34IsStereoChanged;
+                    _instance.ZoneABIsStereoChanged -= onZoneABIsStereoChanged;
+                    _instance.ZoneCDIsStereoChanged -= onZoneCDIsStereoChanged;
+                    _instance.PowerStatusChanged -= onPowerStatusChanged;
+                    _instance.SignalInStatusChanged -= onSignalInStatusChanged;
+                    _instance.SignalOutStatusChanged -= onSignalOutStatusChanged;
+                    _instance.AudioSwitchChanged -= onAudioSwitchChanged;
+                    _instance.VolumeNativeChanged -= onVolumeNativeChanged;
+                    _instance.VolumeAnalogChanged -= onVolumeAnalogChanged;
+                    _instance.VolumePercentageChanged -= onVolumePercentageChanged;
+                    _instance.MixCountChanged -= onMixCountChanged;
+                    _instance.MixInputVolumeNativeChanged -= onMixInputVolumeNativeChanged;
+                    _instance.MixInputVolumeAnalogChanged -= onMixInputVolumeAnalogChanged;
+                    _instance.MixInputVolumePercentageChanged -= onMixInputVolumePercentageChanged;
+                    _instance.DuckingModeChanged -= onDuckingModeChanged;
+                    _instance.MuteChanged -= onMuteChanged;
+                    _instance.InputSignalChanged -= onInputSignalChanged;
+                    _instance.ZoneSignalChanged -= onZoneSignalChanged;
+                    _instance.InputClipChanged -= onInputClipChanged;
+                    // Only the last wrapper for an address disposes the shared Blaze and forgets it;
+                    // earlier wrappers just detach their handlers so the remaining wrappers keep
+                    // receiving events.
+                    if (flag) {
+                        _instance.Dispose();
+                        _instance = null;
+                    }
                 }
-            }
-            using (_wrapperCount.Acquire()) {
-                if (_instanceId != null) {
-                    // The count drops even when the shared instance was just removed, so a fully
-                    // released address is left at 0 rather than deleted. A later Initialize counts
-                    // up from 0 again.
-                    _wrapperCount[_instanceId] = (_wrapperCount.ContainsKey(_instanceId) ? _wrapperCount[_instanceId] : 0) - 1;
+                using (_instances.Acquire()) {
+                    // The registry entry must go when the instance is disposed, or the next Initialize
+                    // for this address would reuse a disposed Blaze.
+                    if (flag) {
+                        _instances.Remove(_instanceId);
+                    }
+                }
+                using (_wrapperCount.Acquire()) {
+                    if (_instanceId != null) {
+                        // The count drops even when the shared instance was just removed, so a fully
+                        // released address is left at 0 rather than deleted. A later Initialize counts
+                        // up from 0 again.
+                        _wrapperCount[_instanceId] = (_wrapperCount.ContainsKey(_instanceId) ? _wrapperCount[_instanceId] : 0) - 1;
+                    }
                 }
             }
         }
