@@ -505,12 +505,10 @@ namespace Janus.Crestron.Blaze.PowerZone
                         _instance = null;
                     }
                 }
-                using (_instances.Acquire()) {
-                    // The registry entry must go when the instance is disposed, or the next Initialize
-                    // for this address would reuse a disposed Blaze.
-                    if (flag) {
-                        _instances.Remove(_instanceId);
-                    }
+                // The registry entry must go when the instance is disposed, or the next Initialize
+                // for this address would reuse a disposed Blaze.
+                if (flag) {
+                    _instances.Remove(_instanceId);
                 }
                 using (_wrapperCount.Acquire()) {
                     if (_instanceId != null) {
