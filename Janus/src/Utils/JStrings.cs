@@ -16,10 +16,9 @@ namespace Janus.Utils
             // Under an hour the result is M:SS, for example 75 gives "1:15". From an hour up, 3725
             // gives "1:02:05". Hours come from TimeSpan.TotalHours, so whole days count: 90000
             // seconds gives "25:00:00".
-            var s = (seconds < (60 * 60)) ?
+            return (seconds < (60 * 60)) ?
                 string.Format("{0:D}:{1:D2}", t.Minutes, t.Seconds) :
                 string.Format("{0:D}:{1:D2}:{2:D2}", (int)t.TotalHours, t.Minutes, t.Seconds);
-            return s;
         }
 
         public static string EscapeForHTML(string text)

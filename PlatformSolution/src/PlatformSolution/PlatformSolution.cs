@@ -89,7 +89,7 @@ namespace PlatformSolution
     {
       // The reported count only controls how many stored sub-devices get registered; sub-devices
       // are never created or removed here.
-      _tryAddPairedExtensionDevices((int)args.Value);
+      _tryAddPairedExtensionDevices(args.Value);
     }
 
     public override void Initialize(object driverData)
@@ -185,7 +185,7 @@ namespace PlatformSolution
 
     private void _tryAddPairedExtensionDevices()
     {
-      _tryAddPairedExtensionDevices((int)_coreDriver.MixCount);
+      _tryAddPairedExtensionDevices(_coreDriver.MixCount);
     }
 
     private void _addPairedExtensionDevice(IMixInputsExtension pairedDevice)
@@ -241,7 +241,7 @@ namespace PlatformSolution
           DBG.i("Device " + id + " now added");
           pairedDevice.Added = true;
         }
-        catch (Exception e)
+        catch (Exception)
         {
           DBG.w("Paired device " + id + " apparently already registered");
         }
@@ -260,7 +260,7 @@ namespace PlatformSolution
       }
       foreach (Extension ext in _pairedExtensions.Values)
       {
-        ((ABasicDriver)ext).Dispose();
+        ext.Dispose();
       }
       if (_coreDriver != null)
       {

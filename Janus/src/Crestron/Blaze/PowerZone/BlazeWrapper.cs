@@ -67,12 +67,12 @@ namespace Janus.Crestron.Blaze.PowerZone
         }
         public void Initialize(global::Crestron.SimplSharp.SimplSharpString ipAddress, ushort port)
         {
-            _ipAddress = ((object)ipAddress).ToString();
+            _ipAddress = ipAddress.ToString();
             _port = port;
             // The key is "address:port", so wrappers share a connection only when both the address
             // and the port match.
-            _instanceId = string.Format("{0}:{1}", (object)_ipAddress, (object)_port);
-            DBG.d(string.Format("BlazeWrapper Initialize - {0}", (object)_instanceId));
+            _instanceId = string.Format("{0}:{1}", _ipAddress, _port);
+            DBG.d(string.Format("BlazeWrapper Initialize - {0}", _instanceId));
             Blaze subscribed = _instance;
             // The count rises only on the first Initialize of this wrapper. Calling Initialize
             // again on the same wrapper does not count it twice, so one Dispose still balances it.
@@ -88,17 +88,17 @@ namespace Janus.Crestron.Blaze.PowerZone
                 // otherwise the connection already exists.
                 bool flag = !_instances.ContainsKey(_instanceId);
                 if (!flag) {
-                    DBG.d(string.Format("BlazeWrapper Instance {0} already exists", (object)_instanceId));
+                    DBG.d(string.Format("BlazeWrapper Instance {0} already exists", _instanceId));
                     _instance = _instances[_instanceId];
                 } else {
-                    DBG.d(string.Format("BlazeWrapper Creating instance {0}", (object)_instanceId));
+                    DBG.d(string.Format("BlazeWrapper Creating instance {0}", _instanceId));
                     _instance = new Blaze();
                     _instances.Add(_instanceId, _instance);
                 }
                 // A second Initialize on the same address finds this wrapper already subscribed,
                 // so its handlers are not added again.
                 if (_instance != subscribed) {
-                    DBG.d(string.Format("BlazeWrapper Adding event listeners - {0}", (object)_instanceId));
+                    DBG.d(string.Format("BlazeWrapper Adding event listeners - {0}", _instanceId));
                     // Each wrapper adds its own handlers to the shared instance, so every device event
                     // reaches every wrapper bound to that address, each re-raising it with itself as
                     // sender.
@@ -125,7 +125,7 @@ namespace Janus.Crestron.Blaze.PowerZone
                     _instance.InputClipChanged += onInputClipChanged;
                 }
                 if (flag) {
-                    DBG.d(string.Format("BlazeWrapper Connecting to {0}", (object)_instanceId));
+                    DBG.d(string.Format("BlazeWrapper Connecting to {0}", _instanceId));
                     _instance.Initialize(_ipAddress, port);
                 } else {
                     // A joining wrapper asks for the current state instead of connecting again, so
@@ -142,7 +142,7 @@ namespace Janus.Crestron.Blaze.PowerZone
                 // With no instance yet, only commands whose first word contains "debug" are
                 // handled. Each command is separated by ';' and its words are split on single
                 // spaces.
-                var cmdStrings = ((object)cmdString).ToString().Split(';');
+                var cmdStrings = cmdString.ToString().Split(';');
                 foreach (var c in cmdStrings) {
                     var cmd = c.Trim().Split(' ');
                     if (cmd[0].ToLower().Contains("debug")) {
@@ -467,7 +467,7 @@ namespace Janus.Crestron.Blaze.PowerZone
             if (!disposing) {
                 return;
             }
-            DBG.d(string.Format("BlazeWrapper Dispose - {0}", (object)_instanceId));
+            DBG.d(string.Format("BlazeWrapper Dispose - {0}", _instanceId));
             // The decision, the teardown and the count change hold the registry lock, so a wrapper
             // disposing or initializing on the same address at the same time cannot cross them.
             using (_instances.Acquire()) {
