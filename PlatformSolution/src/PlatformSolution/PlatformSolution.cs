@@ -190,8 +190,8 @@ namespace PlatformSolution
 
     private void _addPairedExtensionDevice(IMixInputsExtension pairedDevice)
     {
-      var extensionDevice = pairedDevice.PairedDeviceInformation as GatewayPairedDeviceInformation;
-      var id = extensionDevice.Id;
+      var extensionDeviceInfo = pairedDevice.PairedDeviceInformation as GatewayPairedDeviceInformation;
+      var id = extensionDeviceInfo.Id;
 
             
       // Already-added sub-devices only get their status refreshed, so repeated mixer-count reports
@@ -288,9 +288,9 @@ namespace PlatformSolution
     public void Initialize(IPAddress ipAddress, int port)
     {
       ConnectionTransport = new GenericTransport();
-      var _protocol = new PlatformProtocol(ConnectionTransport, Id, ipAddress, (ushort)port);
-      Protocol = _protocol;
-      _protocol.InitializeCore(createExtension);
+      var protocol = new PlatformProtocol(ConnectionTransport, Id, ipAddress, (ushort)port);
+      Protocol = protocol;
+      protocol.InitializeCore(createExtension);
     }
   }
 }

@@ -86,8 +86,8 @@ namespace Janus.Crestron.Blaze.PowerZone
             using (_instances.Acquire()) {
                 // True means this wrapper created the instance and must open the connection;
                 // otherwise the connection already exists.
-                bool flag = !_instances.ContainsKey(_instanceId);
-                if (!flag) {
+                bool created = !_instances.ContainsKey(_instanceId);
+                if (!created) {
                     DBG.d(string.Format("BlazeWrapper Instance {0} already exists", _instanceId));
                     _instance = _instances[_instanceId];
                 } else {
@@ -124,7 +124,7 @@ namespace Janus.Crestron.Blaze.PowerZone
                     _instance.ZoneSignalChanged += onZoneSignalChanged;
                     _instance.InputClipChanged += onInputClipChanged;
                 }
-                if (flag) {
+                if (created) {
                     DBG.d(string.Format("BlazeWrapper Connecting to {0}", _instanceId));
                     _instance.Initialize(_ipAddress, port);
                 } else {
@@ -474,7 +474,7 @@ namespace Janus.Crestron.Blaze.PowerZone
                 // Decided before any counter change: this wrapper owns teardown only when its address
                 // has no count or a count of 1. With two wrappers on one address, the first to dispose
                 // sees 2 and keeps the shared Blaze; the second sees 1 and disposes it.
-                bool flag = (_instanceId != null) && (!_wrapperCount.ContainsKey(_instanceId) || !(_wrapperCount[_instanceId] > 1));
+                bool lastWrapper = (_instanceId != null) && (!_wrapperCount.ContainsKey(_instanceId) || !(_wrapperCount[_instanceId] > 1));
                 if (_instance != null) {
                     _instance.ConnectionStatusChanged -= onConnectionStatusChanged;
                     _instance.AnalogIn12IsStereoChanged -= onAnalogIn12IsStereoChanged;
@@ -500,14 +500,14 @@ namespace Janus.Crestron.Blaze.PowerZone
                     // Only the last wrapper for an address disposes the shared Blaze and forgets it;
                     // earlier wrappers just detach their handlers so the remaining wrappers keep
                     // receiving events.
-                    if (flag) {
+                    if (lastWrapper) {
                         _instance.Dispose();
                         _instance = null;
                     }
                 }
                 // The registry entry must go when the instance is disposed, or the next Initialize
                 // for this address would reuse a disposed Blaze.
-                if (flag) {
+                if (lastWrapper) {
                     _instances.Remove(_instanceId);
                 }
                 using (_wrapperCount.Acquire()) {
